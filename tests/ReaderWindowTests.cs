@@ -47,6 +47,8 @@ public class ReaderWindowTests : IDisposable {
         var browser = Start();
         Assert.Equal("ТАСС · Библиотека", window.Text);
         Assert.StartsWith("https://reader.evdera.local/index.html" + Environment.NewLine + "window.evderaDesktop = true;", browser.Text);
+        Assert.Contains("<h1>ТАСС · Библиотека</h1>", browser.Text);
+        Assert.Contains("Сохранить библиотеку для передачи", browser.Text);
         Assert.Empty(answered);
     }
 
