@@ -78,7 +78,7 @@ namespace Microsoft.Web.WebView2.Core {
             var file = folders.TryGetValue(address.Host, out var folder)
                 ? Path.Combine(folder, Uri.UnescapeDataString(address.AbsolutePath).TrimStart('/'))
                 : null;
-            var document = file != null && File.Exists(file) ? File.ReadAllText(file) : "Nothing is there.";
+            var document = File.Exists(file) ? File.ReadAllText(file) : "Nothing is there.";
             shown = uri + Environment.NewLine + string.Join(Environment.NewLine, documentScripts)
                 + Environment.NewLine + Environment.NewLine + document;
             show(shown);
