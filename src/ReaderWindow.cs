@@ -45,18 +45,18 @@ public class ReaderWindow : Form {
             // desktop host.
             await core.AddScriptToExecuteOnDocumentCreatedAsync("window.evderaDesktop = true;");
             core.WebMessageReceived += SaveArchive;
-            core.NewWindowRequested += (EventHandler<CoreWebView2NewWindowRequestedEventArgs>)((source, request) => {
+            core.NewWindowRequested += (source, request) => {
                 // Marking the request handled stops WebView2 from opening its own popup window.
                 request.Handled = true;
                 OpenExternal(request.Uri);
-            });
-            core.NavigationStarting += (EventHandler<CoreWebView2NavigationStartingEventArgs>)((source, request) => {
+            };
+            core.NavigationStarting += (source, request) => {
                 // The trailing slash makes this an exact host match, so a host that only begins
                 // with the same name counts as external and is cancelled.
                 if (request.Uri.StartsWith(Origin + "/", StringComparison.OrdinalIgnoreCase)) return;
                 request.Cancel = true;
                 OpenExternal(request.Uri);
-            });
+            };
             core.Navigate(Origin + "/index.html");
         } catch (WebView2RuntimeNotFoundException) {
             MessageBox.Show(
