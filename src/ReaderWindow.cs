@@ -99,7 +99,7 @@ public class ReaderWindow : Form {
             var suggested = Path.GetFileName(input["filename"]);
             // This matches the raised JSON limit; 90,000,000 base64 characters decode to at most
             // 67,500,000 bytes.
-            if (!suggested.EndsWith(".evdera", StringComparison.OrdinalIgnoreCase) || input["base64"].Length > 90000000) return;
+            if (!suggested.EndsWith(".evdera", StringComparison.OrdinalIgnoreCase) || input["base64"].Length > serializer.MaxJsonLength) return;
             using (var dialog = new SaveFileDialog {
                 Title = "Сохранить библиотеку для передачи",
                 Filter = "Библиотека ТАСС (*.evdera)|*.evdera",
